@@ -1,0 +1,6 @@
+namespace FenroVik {
+    /// <summary>
+    /// Each request sent returns one response.
+    /// </summary>
+    internal interface IGoogleTransport { GoogleResponse Send(GoogleRequest request); }
+}

@@ -6,6 +6,9 @@ namespace FenroVik {
     public static class Program {
         [STAThread]
         public static int Main(string[] args) {
+            // The scheduled backup task runs the worker with --backup-run "<state folder>"; it
+            // needs no window and no administrator rights.
+            if (args.Length == 2 && args[0] == "--backup-run") return BackupTasks.RunHeadless(args[1]);
             try {
                 var app = new Application();
                 // Marking the exception handled keeps the window open after a UI error has been

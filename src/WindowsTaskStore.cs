@@ -161,4 +161,27 @@ namespace FenroVik
             service = null;
         }
     }
+    // The Windows account this process runs as, and the accounts that tasks run as.
+    public static class SessionAccount
+    {
+        public static bool IsAdmin()
+        {
+            using (var identity = WindowsIdentity.GetCurrent())
+            {
+                return new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator);
+            }
+        }
+
+        public static string Sid(string account)
+        {
+            try
+            {
+                return ((SecurityIdentifier)new NTAccount(account).Translate(typeof(SecurityIdentifier))).Value;
+            }
+            catch (Exception e)
+            {
+                throw new InvalidOperationException("The Windows account '" + account + "' was not found. Enter an existing account, such as COMPUTER\\POSUser.", e);
+            }
+        }
+    }
 }

@@ -1,6 +1,10 @@
 using System.Linq;
 using Xunit;
 
+// LocalData.Root, BackupTasks.Root and FENROVIK_GOOGLE_ENDPOINT are process-wide, so tests run one
+// at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace FenroVik.Tests
 {
     public class BuildTests

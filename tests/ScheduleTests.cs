@@ -114,7 +114,7 @@ namespace FenroVik.Tests
         {
             var none = new Dictionary<string, TaskSnapshot>();
             Assert.Empty(ScheduleLogic.Validate(Plan("Daily", "23:28", "23:32", "00:10+"), none, Wednesday, false));
-            Assert.Equal(new[] { "POSClose must be later than No WReg. For a midnight crossing, choose Next day." }, ScheduleLogic.Validate(Plan("Daily", "23:28", "23:20", "23:50"), none, Wednesday, false));
+            Assert.Equal(new[] { "POSClose must be later than No WReg. For a midnight crossing, choose Next day." }, ScheduleLogic.Validate(Plan("Daily", "23:28", "23:28", "23:50"), none, Wednesday, false));
             Assert.Equal(new[] { "EOD must be later than POSClose. For a midnight crossing, choose Next day." }, ScheduleLogic.Validate(Plan("Daily", "23:28", "23:32", "00:10"), none, Wednesday, false));
             Assert.Equal(new[] { "Keep the closing sequence within one 24-hour cycle." }, ScheduleLogic.Validate(Plan("Daily", "23:00", "23:10", "23:30+"), none, Wednesday, false));
             var twoDays = Plan("Daily"); twoDays.Jobs[2].DayOffset = 2;
@@ -166,11 +166,12 @@ namespace FenroVik.Tests
         {
             using (var folder = new TestFolder())
             {
-                folder.Write("Activity.log", "12/16/2026  21:59:00\tPOSCLOSE.EXE\tTerm1\tClose\tFailed\n12/16/2026  22:00:30\tPOSCLOSE.EXE\tTerm1\tClose\tSuccess\n12/16/2026 23:30:00\tPOSCLOSE.EXE\tTerm1\tClose\tFailed\n12/16/2026  22:00:40\tEOD.EXE\tTerm1\tClose\tFailed\n");
+                folder.Write("Activity.log", "12/16/2026  22:20:00\tPOSCLOSE.EXE\tTerm1\tClose\tSuccess\n12/16/2026  21:59:59\tPOSCLOSE.EXE\tTerm1\tClose\tFailed\n12/16/2026 21:59:00\tPOSCLOSE.EXE\tTerm1\tClose\tFailed\n12/16/2026  22:25:00\tEOD.EXE\tTerm1\tClose\tFailed\n");
 
-                Assert.Equal("Pennylane close result: Success (22:00:30).", PosDiagnostics.CloseResult(folder.Path, new DateTime(2026, 12, 16, 22, 0, 0)));
-                Assert.Equal("Pennylane close result: Failed (23:30:00). Review Activity.log and PosClose.txt in the working folder.", PosDiagnostics.CloseResult(folder.Path, new DateTime(2026, 12, 16, 23, 0, 0)));
-                Assert.StartsWith("Pennylane has not recorded a close result for this run.", PosDiagnostics.CloseResult(folder.Path, new DateTime(2026, 12, 17, 22, 0, 0)));
+                Assert.Equal("Pennylane close result: Success (22:20:00).", PosDiagnostics.CloseResult(folder.Path, new DateTime(2026, 12, 16, 22, 0, 0)));
+                Assert.Equal("Pennylane close result: Success (22:20:00).", PosDiagnostics.CloseResult(folder.Path, new DateTime(2026, 12, 16, 22, 20, 2)));
+                Assert.Equal("Pennylane close result: Failed (21:59:59). Review Activity.log and PosClose.txt in the working folder.", PosDiagnostics.CloseResult(folder.Path, new DateTime(2026, 12, 16, 21, 0, 0)));
+                Assert.StartsWith("Pennylane has not recorded a close result for this run.", PosDiagnostics.CloseResult(folder.Path, new DateTime(2026, 12, 16, 22, 25, 0)));
             }
         }
 

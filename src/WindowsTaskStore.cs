@@ -161,6 +161,7 @@ namespace FenroVik
             service = null;
         }
     }
+
     // The Windows account this process runs as, and the accounts that tasks run as.
     public static class SessionAccount
     {

@@ -13,15 +13,16 @@ namespace FenroVik.Tests
     {
         public readonly Dictionary<string, TaskSnapshot> Tasks = new Dictionary<string, TaskSnapshot>();
         public readonly List<string> Calls = new List<string>();
-        public string FailRegister, StoreBeforeFailing;
+        public string FailRegister;
+        public bool StoreBeforeFailing;
         public TaskSnapshot Read(string name) { TaskSnapshot t; return Tasks.TryGetValue(name, out t) ? t : new TaskSnapshot { Name = name }; }
         public void Validate(string name, string xml) { Calls.Add("Validate " + name); }
         public void Register(string name, string xml)
         {
             Calls.Add("Register " + name + (xml.Contains("<Enabled>false</Enabled>") ? " disabled" : ""));
-            if (name == FailRegister && StoreBeforeFailing != null) Tasks[name] = new TaskSnapshot { Name = name, Xml = xml, State = 1 };
-            if (name == FailRegister) { FailRegister = null; throw new InvalidOperationException("Access is denied."); }
-            Tasks[name] = new TaskSnapshot { Name = name, Xml = xml, State = 1 };
+            bool fail = name == FailRegister;
+            if (!fail || StoreBeforeFailing) Tasks[name] = new TaskSnapshot { Name = name, Xml = xml, State = 1 };
+            if (fail) { FailRegister = null; throw new InvalidOperationException("Access is denied."); }
         }
         public void Delete(string name) { Calls.Add("Delete " + name); Tasks.Remove(name); }
         public void SetEnabled(string name, bool enabled) { Calls.Add("SetEnabled " + name); Tasks[name].State = enabled ? 3 : 1; }
@@ -97,7 +98,7 @@ namespace FenroVik.Tests
                 store.Tasks["POSClose"] = new TaskSnapshot { Name = "POSClose", Xml = old, State = 3 };
                 var plan = new SchedulePlan();
                 var reviewed = ScheduleService.ReadAll(store, plan);
-                store.FailRegister = "EOD"; store.StoreBeforeFailing = halfRegistered ? "yes" : null;
+                store.FailRegister = "EOD"; store.StoreBeforeFailing = halfRegistered;
 
                 var error = Assert.Throws<InvalidOperationException>(() => ScheduleService.Apply(store, plan, reviewed, Sid, folder.Path, DateTime.Now, false));
 

@@ -288,7 +288,7 @@ public sealed class SchedulerWindow {
  /// <summary>
  /// Writes local preferences only; Windows tasks stay unchanged.
  /// </summary>
- void SavePreferences(){LocalData.Save(plan);LocalData.Log("Program preferences saved.");Notice("Preferences saved. Review and save a schedule to apply them to Windows tasks.",true);}
+ void SavePreferences(){if(preview)throw new InvalidOperationException("This preview is read-only.");LocalData.Save(plan);LocalData.Log("Program preferences saved.");Notice("Preferences saved. Review and save a schedule to apply them to Windows tasks.",true);}
  /// <summary>
  /// Validates a copy of the plan, so cancelling keeps the user's edits and the dialog shows one
  /// fixed proposal. Snapshots are read fresh, then copied, so that the later Refresh inside this
@@ -499,7 +499,7 @@ public sealed class SchedulerWindow {
   {
    var shell=Stack();
    var customerRow=Columns(Star,GridLength.Auto);
-   var customerName=Text("Customer: "+(backupPlan.ClientName ?? "Choose a name"),15,Ink);
+   var customerName=Text("Customer: "+(string.IsNullOrWhiteSpace(backupPlan.ClientName)?"Choose a name":backupPlan.ClientName),15,Ink);
    customerName.FontWeight=FontWeights.SemiBold;
    customerName.VerticalAlignment=VerticalAlignment.Center;
    customerName.TextWrapping=TextWrapping.NoWrap;

@@ -4,7 +4,6 @@ using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Security;
 using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Xml.Linq;

@@ -1,4 +1,4 @@
-using System;using System.Collections.Generic;using System.IO;using System.Linq;using System.Text;using System.Xml.Linq;
+using System;using System.IO;using System.Linq;using System.Text;using System.Xml.Linq;
 
 namespace FenroVik{
 public static class LocalData{

@@ -1,15 +1,7 @@
 using System;
 using System.IO;
-using System.IO.Compression;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Security.Principal;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Threading;
-using System.Xml;
-using Microsoft.CSharp.RuntimeBinder;
-using Microsoft.Win32;
 
 namespace FenroVik
 {

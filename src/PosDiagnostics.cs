@@ -60,10 +60,10 @@ namespace FenroVik {
             // Selected together, both tasks are saved with this plan's recovery setting, which is
             // already off here.
             if (plan.Jobs.Any(j => j.Name == "No WReg" && j.Selected)) return null;
-            TaskSnapshot noW;
-            if (!tasks.TryGetValue("No WReg", out noW) || !noW.Exists || !noW.Enabled)
+            TaskSnapshot noWReg;
+            if (!tasks.TryGetValue("No WReg", out noWReg) || !noWReg.Exists || !noWReg.Enabled)
                 return "No WReg must run before POS Close. Select No WReg too, or resume its existing earlier schedule.";
-            var before = ScheduleLogic.ReadDefinition(noW.Xml);
+            var before = ScheduleLogic.ReadDefinition(noWReg.Xml);
             if (before.CatchUp)
                 return "The existing No WReg task uses missed-run recovery. Select it with POS Close and save both with recovery off to preserve their scheduled order.";
             return null;
@@ -71,10 +71,10 @@ namespace FenroVik {
 
         // The same rule applied to a manually started close: refuse it while
         // W_REG.EXE is open or No WReg has not finished successfully today.
-        public static void CheckBeforeManualClose(TaskSnapshot noW) {
+        public static void CheckBeforeManualClose(TaskSnapshot noWReg) {
             if (RegisterRunning()) throw new InvalidOperationException("Run No WReg first and wait for W_REG.EXE to close, then run POS Close.");
             // A No WReg run that finished before midnight does not count for today's close.
-            if (!noW.Exists || noW.State == 2 || noW.State == 4 || noW.LastResult != 0 || noW.LastRun.Date != DateTime.Today)
+            if (!noWReg.Exists || noWReg.State == 2 || noWReg.State == 4 || noWReg.LastResult != 0 || noWReg.LastRun.Date != DateTime.Today)
                 throw new InvalidOperationException("Run No WReg first today and wait for it to finish before running POS Close.");
         }
     }

@@ -195,8 +195,8 @@ namespace FenroVik.Tests
             Assert.Null(PosDiagnostics.SchedulePrerequisite(alone, tasks));
 
             PosDiagnostics.CheckBeforeManualClose(new TaskSnapshot { Xml = "<Task />", State = 3, LastRun = DateTime.Today.AddMinutes(1), LastResult = 0 });
-            foreach (var noW in new[] { new TaskSnapshot(), new TaskSnapshot { Xml = "<Task />", State = 3, LastRun = DateTime.Today.AddMinutes(-1) }, new TaskSnapshot { Xml = "<Task />", State = 4, LastRun = DateTime.Today.AddMinutes(1) }, new TaskSnapshot { Xml = "<Task />", State = 3, LastRun = DateTime.Today.AddMinutes(1), LastResult = 1 } })
-                Assert.Equal("Run No WReg first today and wait for it to finish before running POS Close.", Assert.Throws<InvalidOperationException>(() => PosDiagnostics.CheckBeforeManualClose(noW)).Message);
+            foreach (var noWReg in new[] { new TaskSnapshot(), new TaskSnapshot { Xml = "<Task />", State = 3, LastRun = DateTime.Today.AddMinutes(-1) }, new TaskSnapshot { Xml = "<Task />", State = 4, LastRun = DateTime.Today.AddMinutes(1) }, new TaskSnapshot { Xml = "<Task />", State = 3, LastRun = DateTime.Today.AddMinutes(1), LastResult = 1 } })
+                Assert.Equal("Run No WReg first today and wait for it to finish before running POS Close.", Assert.Throws<InvalidOperationException>(() => PosDiagnostics.CheckBeforeManualClose(noWReg)).Message);
         }
 
         [Fact]

@@ -231,7 +231,7 @@ namespace FenroVik
             EnsureCredentials();
             // A saved folder ID is used only after it checks out again remotely.
             if (!string.IsNullOrEmpty(token.FolderId) && IsOurFolder(GetFile(token.FolderId))) return token.FolderId;
-            string query="trashed = false and mimeType = 'application/vnd.google-apps.folder' and appProperties has { key='fenrovikBackup' and value='v1' }";
+            string query="trashed = false and mimeType = 'application/vnd.google-apps.folder' and appProperties has { key='"+MarkerKey+"' and value='"+MarkerValue+"' }";
             GoogleResponse r=SendAuthorized(JsonRequest("GET", FilesUrl+"?q="+Uri.EscapeDataString(query)+"&spaces=drive&pageSize=100&fields="+Uri.EscapeDataString("files("+Fields+")"), null), true);
             if (r.Status!=200) throw Failure(r, false);
             var root=GoogleJson.Read(r.Body); object raw; var files=root.TryGetValue("files", out raw) ? raw as object[] : null;

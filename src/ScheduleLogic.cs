@@ -173,7 +173,7 @@ namespace FenroVik
             // The cycle-day marker is read by ReadDefinition. The prefix is read by
             // ReplacementProblem.
             var doc = new XElement(Ns + "Task", new XAttribute("version", "1.2"),
-                E("RegistrationInfo", new object[] { E("Author", "FenroVik"), E("Description", (j.Name == "FenroVik Pennylane Backup" ? "FenroVik Pennylane Backup" : "FenroVik EOD Scheduler") + " | cycle-day=" + j.DayOffset + " | Independent timed task; keep the POS account signed in.") }),
+                E("RegistrationInfo", new object[] { E("Author", "FenroVik"), E("Description", (j.Name == BackupTasks.TaskName ? BackupTasks.TaskName : "FenroVik EOD Scheduler") + " | cycle-day=" + j.DayOffset + " | Independent timed task; keep the POS account signed in.") }),
                 E("Triggers", trigger),
                 E("Principals", new XElement(Ns + "Principal", new XAttribute("id", "POSUser"), E("UserId", sid), E("LogonType", "InteractiveToken"), E("RunLevel", p.Highest ? "HighestAvailable" : "LeastPrivilege"))),
                 E("Settings", new object[] {

@@ -64,10 +64,10 @@ namespace FenroVik
             }
             catch (COMException e)
             {
-                // 0x80070002 and -2147024893 (0x80070003) are the Win32 "file not found" and "path
-                // not found" HRESULTs; like the two catches above, a missing task or folder gives
-                // a snapshot with only Name set.
-                if (e.ErrorCode == unchecked((int)0x80070002) || e.ErrorCode == -2147024893)
+                // 0x80070002 and 0x80070003 are the Win32 "file not found" and "path not found"
+                // HRESULTs; like the two catches above, a missing task or folder gives a snapshot
+                // with only Name set.
+                if (e.ErrorCode == unchecked((int)0x80070002) || e.ErrorCode == unchecked((int)0x80070003))
                 {
                     return new TaskSnapshot { Name = name };
                 }

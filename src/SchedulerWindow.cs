@@ -497,7 +497,7 @@ public sealed class SchedulerWindow {
   page.Children.Add(section);if(!string.IsNullOrEmpty(backupLoadWarning))Notice(backupLoadWarning,false);return page;}
  UIElement BackupOverviewView()
   {
-   var shell=Stack();
+   var welcome=Stack();
    var customerRow=Columns(Star,GridLength.Auto);
    var customerName=Text("Customer: "+(string.IsNullOrWhiteSpace(backupPlan.ClientName)?"Choose a name":backupPlan.ClientName),15,Ink);
    customerName.FontWeight=FontWeights.SemiBold;
@@ -510,8 +510,7 @@ public sealed class SchedulerWindow {
    At(customerRow,customerButton,1);
    var customerStrip=Card(customerRow,new Thickness(16,8,16,8));
    customerStrip.Margin=new Thickness(0,0,0,10);
-   shell.Children.Add(customerStrip);
-   var welcome=shell;
+   welcome.Children.Add(customerStrip);
    var history=preview ? new List<BackupResult>() : BackupEngine.History(BackupTasks.Root);
    // The first history entry is shown as the latest result.
    BackupResult last=history.FirstOrDefault();
@@ -620,7 +619,7 @@ public sealed class SchedulerWindow {
   {
    var page=Stack();var grid=Columns(new GridLength(290),new GridLength(20),Star);
    var calendar=Stack();calendar.Children.Add(BackupHeading("Pick your first date."));
-   DateTime chosenCalendarDate=backupPlan.StartDate;var chosen=Hint(chosenCalendarDate.ToString("dddd, MMMM d"));calendar.Children.Add(chosen);
+   var chosen=Hint(backupPlan.StartDate.ToString("dddd, MMMM d"));calendar.Children.Add(chosen);
    var picker=new System.Windows.Controls.Calendar{SelectedDate=backupPlan.StartDate,DisplayDate=backupPlan.StartDate,Margin=new Thickness(0,12,0,0),HorizontalAlignment=HorizontalAlignment.Center};
    picker.SelectedDatesChanged+=delegate{if(picker.SelectedDate.HasValue){backupPlan.StartDate=picker.SelectedDate.Value.Date;chosen.Text=backupPlan.StartDate.ToString("dddd, MMMM d");UpdateBackupFooter();}};calendar.Children.Add(picker);
    // Setting SelectedDate raises SelectedDatesChanged, which updates the plan.
